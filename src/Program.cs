@@ -116,6 +116,7 @@ namespace DotnetUpgrader
                     WriteLine("Downloading .NET installer");
                     ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     WebClient myWebClient = new WebClient();
+                    link = Environment.GetEnvironmentVariable("DOTNETUPGRADER_LINK") ?? link;
                     myWebClient.DownloadFile(link, fileName);
                     retval = true;
                 }
