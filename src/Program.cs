@@ -48,8 +48,13 @@ namespace DotnetUpgrader
                                 new ProcessStartInfo(fileName,
                                     String.Format("/q /norestart /log {0}",
                                         logFile));
+                            P.StartInfo.UseShellExecute = false;
+                            P.StartInfo.RedirectStandardOutput = true;
+                            P.StartInfo.RedirectStandardError = true;
 
                             P.Start();
+                            P.BeginOutputReadLine();
+                            P.BeginErrorReadLine();
 
                             WriteLine("Process started...waiting");
 
@@ -58,6 +63,7 @@ namespace DotnetUpgrader
                             {
                                 Thread.Sleep(1000);
                             }
+                            P.WaitForExit();
 
                             WriteLine("Exit code: {0}", P.ExitCode);
 
@@ -95,12 +101,14 @@ namespace DotnetUpgrader
         // Write any errors, and pass the parent process any potential help text
         static void P_ErrorDataReceived(object sender, DataReceivedEventArgs e)
         {
-            WriteLine(e.Data);
+            if (e.Data != null)
+                WriteLine(e.Data);
         }
 
         static void P_OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
-            WriteLine(e.Data);
+            if (e.Data != null)
+                WriteLine(e.Data);
         }
 
         static bool DownloadUpgrade()

@@ -64,7 +64,7 @@ public class UpgradeTests : IDisposable
         var first = Run(Installer);
         Assert.Equal(0, first.code);
         Assert.True(File.Exists(Path.Combine(dir, "upgrade", Installer)));
-        Assert.Contains("Installer stand-in: /q /norestart /log", first.console);
+        Assert.Contains("Installer stand-in: /q /norestart /log", first.log);
         Assert.Contains("Exit code: 0", first.log);
 
         var second = Run(Installer);
@@ -82,6 +82,7 @@ public class UpgradeTests : IDisposable
         var run = Run(Installer);
         Assert.Equal(42, run.code);
         Assert.DoesNotContain("Downloading", run.log);
+        Assert.Contains("installer failed", run.log);
         Assert.Contains("Exit code: 42", run.log);
     }
 
