@@ -22,7 +22,7 @@ namespace DotnetUpgrader
             {
                 var logDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 var logFile = logDir + "\\" + upgradeLogPath;
-                using (StreamWriter writer = File.CreateText(upgradeLogPath))
+                using (StreamWriter writer = File.CreateText(logFile))
                 {
 
                     //redirect all Console.WriteLine statements to the console AND a text file
@@ -46,8 +46,8 @@ namespace DotnetUpgrader
 
                             P.StartInfo =
                                 new ProcessStartInfo(fileName,
-                                    String.Format("/q /norestart /log {0}",
-                                        logFile));
+                                    String.Format("/q /norestart /log \"{0}\"",
+                                        Path.ChangeExtension(fileName, ".log")));
                             P.StartInfo.UseShellExecute = false;
                             P.StartInfo.RedirectStandardOutput = true;
                             P.StartInfo.RedirectStandardError = true;
@@ -73,14 +73,16 @@ namespace DotnetUpgrader
                         catch (Exception e)
                         {
                             WriteLine("EXCEPTION: {0}", e.Message);
+                            Environment.ExitCode = 1;
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                WriteLine(ex.Message);
-                WriteLine(ex.StackTrace);
+                oldOut.WriteLine(ex.Message);
+                oldOut.WriteLine(ex.StackTrace);
+                Environment.ExitCode = 1;
             }
 
             Console.SetOut(oldOut);
@@ -102,13 +104,13 @@ namespace DotnetUpgrader
         static void P_ErrorDataReceived(object sender, DataReceivedEventArgs e)
         {
             if (e.Data != null)
-                WriteLine(e.Data);
+                WriteLine("{0}", e.Data);
         }
 
         static void P_OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
             if (e.Data != null)
-                WriteLine(e.Data);
+                WriteLine("{0}", e.Data);
         }
 
         static bool DownloadUpgrade()
@@ -132,6 +134,7 @@ namespace DotnetUpgrader
                 {
                     WriteLine("EXCEPTION: {0}", e.Message);
                     retval = false;
+                    Environment.ExitCode = 1;
                 }
             }
             return retval;

@@ -6,11 +6,12 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
 
-// Each test runs DotnetUpgrader.exe under Mono in a fresh folder with its own registry.
+// Each test runs DotnetUpgrader.exe under Mono from another working folder, in a fresh folder
+// with a space in its name (as under Program Files) and its own registry.
 public class UpgradeTests : IDisposable
 {
     const string Installer = "NDP462-KB3151800-x86-x64-AllOS-ENU.exe";
-    readonly string dir = Directory.CreateTempSubdirectory().FullName;
+    readonly string dir = Directory.CreateTempSubdirectory("upgrader ").FullName;
     readonly HttpListener server = new HttpListener();
     readonly string prefix;
 
@@ -42,7 +43,7 @@ public class UpgradeTests : IDisposable
 
     (int code, string console, string log) Run(string name)
     {
-        var start = new ProcessStartInfo("mono", "DotnetUpgrader.exe") { WorkingDirectory = dir, RedirectStandardOutput = true };
+        var start = new ProcessStartInfo("mono", "../DotnetUpgrader.exe") { WorkingDirectory = Directory.CreateDirectory(Path.Combine(dir, "work")).FullName, RedirectStandardOutput = true };
         start.Environment["MONO_IOMAP"] = "all";
         start.Environment["MONO_REGISTRY_PATH"] = Path.Combine(dir, "registry");
         start.Environment["DOTNETUPGRADER_LINK"] = prefix + name;
@@ -76,13 +77,13 @@ public class UpgradeTests : IDisposable
     public void InstallerAlreadyThereIsUsedAndItsExitCodeHandedOn()
     {
         var script = Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "upgrade")).FullName, Installer);
-        File.WriteAllText(script, "#!/bin/sh\necho installer failed >&2\nexit 42\n");
+        File.WriteAllText(script, "#!/bin/sh\necho \"installer failed, {$#} switches\" >&2\nexit 42\n");
         File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
         var run = Run(Installer);
         Assert.Equal(42, run.code);
         Assert.DoesNotContain("Downloading", run.log);
-        Assert.Contains("installer failed", run.log);
+        Assert.Contains("installer failed, {4} switches", run.log);
         Assert.Contains("Exit code: 42", run.log);
     }
 
@@ -90,9 +91,25 @@ public class UpgradeTests : IDisposable
     public void FailedDownloadIsLoggedAndRunsNothing()
     {
         var run = Run("missing.exe");
-        Assert.Equal(0, run.code);
+        Assert.Equal(1, run.code);
         Assert.Contains("EXCEPTION:", run.log);
         Assert.DoesNotContain("Installing", run.log);
         Assert.False(File.Exists(Path.Combine(dir, "upgrade", Installer)));
+    }
+
+    [Fact]
+    public void InstallerThatCannotStartOrUpgradeFolderThatCannotBeMadeFailsTheRun()
+    {
+        var upgrade = Directory.CreateDirectory(Path.Combine(dir, "upgrade")).FullName;
+        File.WriteAllText(Path.Combine(upgrade, Installer), "not a program");
+        var run = Run(Installer);
+        Assert.Equal(1, run.code);
+        Assert.Contains("EXCEPTION:", run.log);
+
+        Directory.Delete(upgrade, true);
+        File.WriteAllText(upgrade, "");
+        run = Run(Installer);
+        Assert.Equal(1, run.code);
+        Assert.Contains("at DotnetUpgrader.Program.DownloadUpgrade", run.console);
     }
 }
