@@ -122,7 +122,7 @@ namespace DotnetUpgrader
                 try
                 {
                   
-                    var dirInfo = Directory.CreateDirectory(Path.GetDirectoryName(fileName));
+                    Directory.CreateDirectory(Path.GetDirectoryName(fileName));
                     WriteLine("Downloading .NET installer");
                     ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     WebClient myWebClient = new WebClient();
